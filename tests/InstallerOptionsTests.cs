@@ -90,7 +90,6 @@ public sealed class InstallerOptionsTests : IDisposable
         File.WriteAllText(Path.Combine(folder, "IxvoTro.exe"), "");
         Assert.Equal("卸载程序文件缺失", options.InstalledDiagnostic());
         File.WriteAllText(Path.Combine(folder, "Uninstall IxvoTro.exe"), "");
-        Assert.True(options.VerifyInstalled());
         Assert.True(InstallSession.IsComplete(0, true, options.VerifyInstalled()));
         Assert.False(InstallSession.IsComplete(2, true, true));
         Assert.False(InstallSession.IsComplete(0, false, true));
