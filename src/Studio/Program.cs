@@ -189,12 +189,12 @@ internal sealed class InstallProgress
         fraction = 0;
         var parts = message.Split(':');
         if (parts.Length != 3 || parts[0] != "progress" ||
-            !uint.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var hash) ||
-            !uint.TryParse(parts[2], NumberStyles.None, CultureInfo.InvariantCulture, out var scroll))
+            !uint.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var completedLow) ||
+            !uint.TryParse(parts[2], NumberStyles.None, CultureInfo.InvariantCulture, out var totalLow))
             return false;
-        var candidate = scroll + Math.Max(0L, (long)Math.Round((expected - scroll) / (double)Word)) * Word;
+        var candidate = totalLow + Math.Max(0L, (long)Math.Round((expected - totalLow) / (double)Word)) * Word;
         if (candidate <= 0 || Math.Abs(candidate - expected) > 1 << 20) return false;
-        var value = completed / Word * Word + hash;
+        var value = completed / Word * Word + completedLow;
         if (value < completed && completed - value > 1L << 31) value += Word;
         if (value < completed || value > candidate) return false;
         completed = value;
