@@ -57,13 +57,13 @@ namespace IxvoTro.InstallerStudio {
    Place(Stage,WindowButton(false),1022,10);Place(Stage,WindowButton(true),1068,10);
    heading=Text("",76,true);heading.FontFamily=new FontFamily("SimSun");heading.LineHeight=100;heading.Width=570;Place(Stage,heading,54,180);
    subtitle=Text("",22,false);subtitle.Width=590;Place(Stage,subtitle,55,410);
-   primary=ActionButton("立即安装  →",310,62,true,new Action(PrimaryClick));Place(Stage,primary,55,485);
-   secondary=ActionButton("安装设置  ⌄",220,42,false,new Action(SecondaryClick));Place(Stage,secondary,100,555);
+   primary=ActionButton("立即安装  →",310,62,true,PrimaryClick);Place(Stage,primary,55,485);
+   secondary=ActionButton("安装设置  ⌄",220,42,false,SecondaryClick);Place(Stage,secondary,100,555);
    destination=Text("",15,false);destination.Foreground=Ink("#63728c");Place(Stage,destination,55,614);
    version=Text("",13,false);version.Foreground=Ink("#6b7890");Place(Stage,version,55,661);
    Place(Stage,settings,55,235);Place(settings,Text("安装位置",16,false),0,0);
    path=new TextBox{Text=options.Destination,Width=350,Height=40,FontSize=16,Padding=new Thickness(10,6,10,6),Background=Ink("#fbfaf6"),Foreground=Foreground,BorderBrush=Ink("#8c9aac"),IsReadOnly=options.Existing};AutomationProperties.SetName(path,"安装位置");Place(settings,path,0,30);
-   var browse=ActionButton("更改",86,40,false,new Action(Browse));browse.BorderBrush=Ink("#536b91");browse.IsEnabled=!options.Existing;Place(settings,browse,364,30);
+   var browse=ActionButton("更改",86,40,false,Browse);browse.BorderBrush=Ink("#536b91");browse.IsEnabled=!options.Existing;Place(settings,browse,364,30);
    currentUser=new RadioButton{Content="仅当前用户",GroupName="scope",IsChecked=!options.AllUsers,FontSize=16,IsEnabled=!options.Existing};
    allUsers=new RadioButton{Content="所有用户",GroupName="scope",IsChecked=options.AllUsers,FontSize=16,IsEnabled=!options.Existing};
    Place(settings,currentUser,0,104);Place(settings,allUsers,200,104);currentUser.Checked+=(s,e)=>ScopeChanged(false);allUsers.Checked+=(s,e)=>ScopeChanged(true);
@@ -74,11 +74,11 @@ namespace IxvoTro.InstallerStudio {
    track=new Border{Width=435,Height=8,Background=Ink("#c4c9ce"),CornerRadius=new CornerRadius(4),ClipToBounds=true};
    fill=new Border{Width=0,Height=8,Background=Ink("#123b6c"),CornerRadius=new CornerRadius(4),HorizontalAlignment=HorizontalAlignment.Left};track.Child=fill;Place(progress,track,0,39);
    percent=Text("",15,false);Place(progress,percent,450,30);
-   details=ActionButton("查看安装详情",142,35,false,new Action(ShowDetails));details.FontSize=14;Place(progress,details,0,68);
-   for(int i=0;i<3;i++){int index=i;dots[i]=ActionButton("●",30,28,false,new Action(()=>{manualChapter=index;manualAt=clock.Elapsed.TotalSeconds;Paint();}));dots[i].FontSize=12;AutomationProperties.SetName(dots[i],"宣传画面 "+(i+1));Place(progress,dots[i],165+i*30,72);}
+   details=ActionButton("查看安装详情",142,35,false,ShowDetails);details.FontSize=14;Place(progress,details,0,68);
+   for(int i=0;i<3;i++){int index=i;dots[i]=ActionButton("●",30,28,false,()=>{manualChapter=index;manualAt=clock.Elapsed.TotalSeconds;Paint();});dots[i].FontSize=12;AutomationProperties.SetName(dots[i],"宣传画面 "+(i+1));Place(progress,dots[i],165+i*30,72);}
    var noticeStack=new StackPanel{Margin=new Thickness(24)};
    noticeText=Text("",16,false);noticeText.TextWrapping=TextWrapping.Wrap;noticeStack.Children.Add(noticeText);
-   var noticeOk=ActionButton("返回",110,38,true,new Action(()=>notice.Visibility=Visibility.Hidden));
+   var noticeOk=ActionButton("返回",110,38,true,()=>notice.Visibility=Visibility.Hidden);
    noticeOk.Margin=new Thickness(0,20,0,0);noticeStack.Children.Add(noticeOk);
    notice=new Border{Width=700,MaxHeight=460,Background=Ink("#fcfaf3"),BorderBrush=Ink("#b9c3cd"),BorderThickness=new Thickness(1),Child=new ScrollViewer{Content=noticeStack,VerticalScrollBarVisibility=ScrollBarVisibility.Auto},Visibility=Visibility.Hidden};
    Place(Stage,notice,210,160);
